@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Collections.Generic;
 using Path = System.IO.Path;
+using Button = System.Windows.Controls.Button;
 using System.Windows.Media.Animation;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -555,6 +556,8 @@ namespace dravira
 			// The clip needs the border's real size, so it is applied after load and again on
 			// every resize.
 			Loaded += (_, __) => ApplyRoundedClip();
+			// A second start brings the first window forward and closes itself once loaded.
+			Loaded += (_, __) => CheckSingleInstance();
 			RootBorder.SizeChanged += (_, __) => ApplyRoundedClip();
 
 			// بارگذاری برنامه‌های ذخیره‌شده
@@ -3141,6 +3144,7 @@ namespace dravira
 		private void TelegramLogo_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
 			isTelegramPressed = true;
+			e.Handled = true; // else the window's DragMove swallows the release
 		}
 		private void TelegramLogo_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{

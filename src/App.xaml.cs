@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace dravira
+{
+	public partial class App : Application
+	{
+	}
+}
