@@ -390,10 +390,10 @@ namespace dravira
 						}
 						catch (Exception) { }
 
-						// Rebuilt only if the main area still holds a StackPanel. The combo boxes
-						// then pick up the loaded configs, while a mode or settings page the user
-						// opened during loading stays in place.
-						if (MainContentControl?.Content is StackPanel)
+						// Rebuilt only if the main area still holds a StackPanel and configs were
+						// loaded. The combo boxes then pick up the loaded configs, while a mode,
+						// settings or no-configs page stays in place.
+						if (MainContentControl?.Content is StackPanel && userConfigs.Count > 0)
 						{
 							ShowHomePage();
 						}
@@ -465,14 +465,14 @@ namespace dravira
 
 			// A null day count leaves the expiry flag as it was, while zero or a negative count
 			// marks the subscription expired. The home page is rebuilt only when it is the page on
-			// screen.
+			// screen and configs were loaded.
 			settingsContentControl.DaysLeftLoaded += (days) =>
 			{
 				if (days.HasValue)
 				{
 					isSubscriptionExpired = days.Value <= 0;
 					try { freeModeContentControl.IsSubscriptionExpired = isSubscriptionExpired; } catch { }
-					if (_uiReady && MainContentControl?.Content is StackPanel)
+					if (_uiReady && MainContentControl?.Content is StackPanel && userConfigs.Count > 0)
 					{
 						ShowHomePage();
 					}
@@ -623,7 +623,7 @@ namespace dravira
 			}
 			catch (Exception) { }
 
-			if (MainContentControl?.Content is StackPanel)
+			if (MainContentControl?.Content is StackPanel && userConfigs.Count > 0)
 			{
 				ShowHomePage();
 			}
@@ -758,6 +758,7 @@ namespace dravira
 		/// </summary>
 		private async void NotificationButton_Click(object sender, RoutedEventArgs e)
 		{
+			isInFreeMode = false;
 			try
 			{
 				StopNotificationsPolling();
@@ -811,6 +812,7 @@ namespace dravira
 			StopNotificationsPolling();
 			appModeContentControl.ResetToMainMode();
 			MainContentControl.Content = appModeContentControl;
+			OnToggleWindowButtons(true);
 			UpdateDiscordPresence("DraviRa", "App Mode");
 		}
 
@@ -822,6 +824,7 @@ namespace dravira
 			StopNotificationsPolling();
 			MainContentControl.Content = freeModeContentControl;
 			try { freeModeContentControl.IsSubscriptionExpired = isSubscriptionExpired; } catch { }
+			OnToggleWindowButtons(true);
 			UpdateDiscordPresence("DraviRa", "Free Mode");
 		}
 
