@@ -487,9 +487,9 @@ namespace dravira
 				UpdateDiscordPresence("DraviRa", "Home");
 			};
 
-			// Tears the session down in order: tunnel first, then the in-memory and saved
-			// selections and stored credentials, then the shared HTTP client, and finally a new
-			// login control.
+			// Tears the session down in order: tunnel first, then the loaded configs, the in-memory
+			// and saved selections and stored credentials, then the shared HTTP client, and finally
+			// a new login control.
 			settingsContentControl.LogoutRequested += (s, args) =>
 			{
 				try
@@ -505,6 +505,9 @@ namespace dravira
 					loggedInEmail = null;
 					try { freeModeContentControl.SetConnectedState(false); } catch { }
 					try { freeModeContentControl.UserEmail = null; } catch { }
+					userConfigs = new List<UserConfig>();
+					lastSelectedCountry = null;
+					lastSelectedServer = null;
 					selectedApps.Clear();
 					selectedGames.Clear();
 					_uiReady = false;
@@ -775,9 +778,10 @@ namespace dravira
 
 				try
 				{
-					// The text returned by the one-off fetch becomes the stored last-read message.
+					// A non-empty text returned by the one-off fetch becomes the stored last-read
+					// message; a failed fetch keeps the stored one.
 					string latest = await RefreshNotificationsOnce();
-					try { NotificationStorage.SaveLastRead(latest); } catch { }
+					try { if (!string.IsNullOrEmpty(latest)) NotificationStorage.SaveLastRead(latest); } catch { }
 				}
 				catch { }
 
@@ -1118,7 +1122,7 @@ namespace dravira
 							}
 							finally
 							{
-								try { if (!process.HasExited) process.Dispose(); } catch { }
+								try { process.Dispose(); } catch { }
 							}
 						}
 					}
@@ -1238,8 +1242,12 @@ namespace dravira
 								catch { }
 								finally
 								{
-									try { if (!p.HasExited) p.Dispose(); } catch { }
+									try { p.Dispose(); } catch { }
 								}
+							}
+							else
+							{
+								try { p.Dispose(); } catch { }
 							}
 						}
 					}
@@ -1585,6 +1593,7 @@ namespace dravira
 				CleanupEventHandlers();
 
 				// ایجاد پروسه جدید
+				try { vpnProcess?.Dispose(); } catch { }
 				vpnProcess = new Process();
 				vpnProcess.StartInfo = psi;
 				// Exited is raised only when EnableRaisingEvents is set.
@@ -1651,9 +1660,10 @@ namespace dravira
 
 				return true;
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				CleanupEventHandlers();
+				try { MessageBox.Show($"خطا در اتصال به سرور: {ex.Message}", "خطا", MessageBoxButton.OK, MessageBoxImage.Error); } catch { }
 				return false;
 			}
 		}
@@ -2423,6 +2433,7 @@ namespace dravira
 							toggleButton.Content = "Connect";
 							toggleButton.Style = (Style)FindResource("ConnectButtonStyle");
 							isConnected = false;
+							try { OnVpnDisconnected(); } catch { }
 						}
 						try { toggleButton.IsEnabled = true; } catch { }
 					}

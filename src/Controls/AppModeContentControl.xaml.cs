@@ -54,8 +54,8 @@ namespace dravira.Controls
         }
 
         /// <summary>
-        /// Switches back to the main view and unticks every box. SelectedAppsText keeps its last
-        /// summary, so the next time the overlay opens its boxes are all unticked.
+        /// Switches back to the main view, drops unconfirmed ticks by re-ticking the boxes from the
+        /// saved list, and raises ToggleWindowButtons with true.
         /// </summary>
         private void ShowMainMode()
         {
@@ -75,6 +75,8 @@ namespace dravira.Controls
             // the assignment.
             if (FindName("WindsurfCheckBox") is CheckBox windsurf) windsurf.IsChecked = false;
             if (FindName("FACEITCheckBox") is CheckBox faceit) faceit.IsChecked = false;
+            ApplySavedSelection(raiseAppsSelected: false);
+            ToggleWindowButtons?.Invoke(true);
         }
 
         /// <summary>
@@ -103,12 +105,14 @@ namespace dravira.Controls
                 SteamCheckBox.IsChecked = false;
                 ChatGPTCheckBox.IsChecked = false;
                 RazerCheckBox.IsChecked = false;
+                if (FindName("WindsurfCheckBox") is CheckBox windsurf) windsurf.IsChecked = false;
+                if (FindName("FACEITCheckBox") is CheckBox faceit) faceit.IsChecked = false;
                 if (SelectedAppsText != null) SelectedAppsText.Text = "No applications selected";
             }
             catch { }
         }
 
-        private void ApplySavedSelection()
+        private void ApplySavedSelection(bool raiseAppsSelected = true)
         {
             try
             {
@@ -170,7 +174,7 @@ namespace dravira.Controls
 
                 // Passes the list exactly as loaded, including entries that match no box, not the
                 // labels built above.
-                if (saved.Count > 0)
+                if (saved.Count > 0 && raiseAppsSelected)
                     AppsSelected?.Invoke(saved);
             }
             catch { }

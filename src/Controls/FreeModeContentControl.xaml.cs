@@ -82,9 +82,10 @@ namespace dravira.Controls
 
         private async void ConnectToggleButton_Checked(object sender, RoutedEventArgs e)
         {
+            // Before the try, so this return leaves the pending action's guard and toggle alone.
+            if (_isActionInProgress) return;
             try
             {
-                if (_isActionInProgress) return;
                 _isActionInProgress = true;
                 if (ConnectToggleButton != null) ConnectToggleButton.IsEnabled = false;
                 await Task.Delay(_toggleDelay);
@@ -136,9 +137,10 @@ namespace dravira.Controls
 
         private async void ConnectToggleButton_Unchecked(object sender, RoutedEventArgs e)
         {
+            // Before the try, so this return leaves the pending action's guard and toggle alone.
+            if (_isActionInProgress) return;
             try
             {
-                if (_isActionInProgress) return;
                 _isActionInProgress = true;
                 if (ConnectToggleButton != null) ConnectToggleButton.IsEnabled = false;
                 await Task.Delay(_toggleDelay);

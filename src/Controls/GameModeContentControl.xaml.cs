@@ -232,8 +232,8 @@ namespace dravira.Controls
         /// <summary>
         /// Returns to the main view and unchecks every box without raising the flag. This causes no
         /// re-entry, because setting a box to false raises only Unchecked. It leaves
-        /// SelectedGamesText as it was and raises no ToggleWindowButtons event, unlike
-        /// BackButton_Click and DoneButton_Click.
+        /// SelectedGamesText as it was and, like BackButton_Click and DoneButton_Click, raises
+        /// ToggleWindowButtons with true.
         /// </summary>
         private void ShowMainMode()
         {
@@ -268,6 +268,7 @@ namespace dravira.Controls
             ARCRaidersCheckBox.IsChecked = false;
             RaftCheckBox.IsChecked = false;
             TheFinalsCheckBox.IsChecked = false;
+            ToggleWindowButtons?.Invoke(true);
         }
 
         /// <summary>
