@@ -70,8 +70,8 @@ namespace dravira.Controls
         /// </summary>
         private void SetupCheckBoxEvents()
         {
-            SteamCheckBox.Checked += CheckBox_Checked;
-            SteamCheckBox.Unchecked += CheckBox_Unchecked;
+            DeltaForceCheckBox.Checked += CheckBox_Checked;
+            DeltaForceCheckBox.Unchecked += CheckBox_Unchecked;
             CSGOCheckBox.Checked += CheckBox_Checked;
             CSGOCheckBox.Unchecked += CheckBox_Unchecked;
             ValorantCheckBox.Checked += CheckBox_Checked;
@@ -154,7 +154,7 @@ namespace dravira.Controls
         {
             // IsChecked is a nullable bool, so comparing it to true treats both false and the
             // indeterminate null as not selected.
-            return SteamCheckBox.IsChecked == true || 
+            return DeltaForceCheckBox.IsChecked == true || 
                    CSGOCheckBox.IsChecked == true || 
                    ValorantCheckBox.IsChecked == true || 
                    LeagueCheckBox.IsChecked == true || 
@@ -193,7 +193,7 @@ namespace dravira.Controls
         {
             isUpdatingCheckBoxes = true;
 
-            SteamCheckBox.IsChecked = false;
+            DeltaForceCheckBox.IsChecked = false;
             CSGOCheckBox.IsChecked = false;
             ValorantCheckBox.IsChecked = false;
             LeagueCheckBox.IsChecked = false;
@@ -241,7 +241,7 @@ namespace dravira.Controls
             GameSelectionPanel.Visibility = System.Windows.Visibility.Collapsed;
             SelectedGamesBorder.Visibility = System.Windows.Visibility.Visible;
             
-            SteamCheckBox.IsChecked = false;
+            DeltaForceCheckBox.IsChecked = false;
             CSGOCheckBox.IsChecked = false;
             ValorantCheckBox.IsChecked = false;
             LeagueCheckBox.IsChecked = false;
@@ -292,7 +292,7 @@ namespace dravira.Controls
                 // Raised here for symmetry with SetSingleGameSelection; the assignments below only
                 // uncheck, so they would not reach the selection logic anyway.
                 isUpdatingCheckBoxes = true;
-                SteamCheckBox.IsChecked = false;
+                DeltaForceCheckBox.IsChecked = false;
                 CSGOCheckBox.IsChecked = false;
                 ValorantCheckBox.IsChecked = false;
                 LeagueCheckBox.IsChecked = false;
@@ -389,11 +389,11 @@ namespace dravira.Controls
             List<string> selectedGames = new List<string>();
             List<string> displayNames = new List<string>();
 
-            if (SteamCheckBox.IsChecked == true)
+            if (DeltaForceCheckBox.IsChecked == true)
             {
                 // The process name comes from the box's Tag. When the Tag is null, the game is
                 // skipped entirely and adds neither a name nor a label.
-                string processName = SteamCheckBox.Tag?.ToString();
+                string processName = DeltaForceCheckBox.Tag?.ToString();
                 if (processName != null)
                 {
                     selectedGames.Add(processName);
@@ -828,7 +828,7 @@ namespace dravira.Controls
             // The first item of the tuple from ConfigManager.LoadCredentials, or an empty string,
             // is sent as the email field. It is read before the name check, so the load runs even
             // when validation then fails.
-            string actorName = ConfigManager.LoadCredentials().Item1 ?? string.Empty;
+            string email = ConfigManager.LoadCredentials().Item1 ?? string.Empty;
             // Because of the Trim above, whitespace-only input counts as empty, and the method
             // returns before any network call.
             if (string.IsNullOrWhiteSpace(name))
@@ -840,7 +840,7 @@ namespace dravira.Controls
             {
                 // Property names of the anonymous type are serialized as written. A name of Raft
                 // gives {"game_name":"Raft","email":"..."}.
-                string json = JsonSerializer.Serialize(new { game_name = name, email = actorName });
+                string json = JsonSerializer.Serialize(new { game_name = name, email = email });
                 // The using declaration disposes the request content when the method exits, on
                 // every return path.
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");

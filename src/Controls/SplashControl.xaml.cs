@@ -240,7 +240,7 @@ try {{ Remove-Item -LiteralPath $PSCommandPath -Force -ErrorAction SilentlyConti
                     StatusText.Text = "Preparing self-update...";
 
                     var currentExe = Process.GetCurrentProcess().MainModule?.FileName ?? (AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + "\\RenreNia.exe");
-                    var appDir2 = Path.GetDirectoryName(currentExe) ?? AppContext.BaseDirectory;
+                    var appDir = Path.GetDirectoryName(currentExe) ?? AppContext.BaseDirectory;
                     var pid = Process.GetCurrentProcess().Id;
 
                     var safeNew = targetPath.Replace("'", "''");
@@ -270,7 +270,7 @@ try {{ Remove-Item -LiteralPath $PSCommandPath -Force -ErrorAction SilentlyConti
                     try
                     {
                         StatusText.Text = "Starting updater...";
-                        var needElev = RequiresElevation(appDir2);
+                        var needElev = RequiresElevation(appDir);
                         var psi = new ProcessStartInfo
                         {
                             FileName = "powershell.exe",
