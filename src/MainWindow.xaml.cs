@@ -911,11 +911,11 @@ namespace dravira
 				var visibility = show ? Visibility.Visible : Visibility.Collapsed;
 				if (!Dispatcher.CheckAccess())
 				{
-					Dispatcher.Invoke(new Action(() =>
+					Dispatcher.Invoke(() =>
 					{
 						NotificationBadge.Visibility = visibility;
 						try { Logger.Log($"NotificationBadge set to {visibility}"); } catch { }
-					}));
+					});
 				}
 				else
 				{
@@ -1600,17 +1600,11 @@ namespace dravira
 				vpnProcess.EnableRaisingEvents = true;
 
 				// تعریف هندلرهای جدید
-				currentOutputHandler = (s, e) =>
-				{
-					// Output and error lines are read and dropped. Reading them keeps the
-					// redirected pipes drained, so the client never blocks on a full buffer.
-					var outputData = e.Data;
-				};
+				// Output and error lines are dropped. The asynchronous reads keep the redirected
+				// pipes drained, so the client never blocks on a full buffer.
+				currentOutputHandler = (s, e) => { };
 
-				currentErrorHandler = (s, e) =>
-				{
-					var errorData = e.Data;
-				};
+				currentErrorHandler = (s, e) => { };
 
 				currentExitedHandler = (s, e) =>
 				{
@@ -2703,8 +2697,7 @@ namespace dravira
 
 					rowBorder.AppendChild(rowContent);
 
-					var tpl = new DataTemplate { VisualTree = rowBorder };
-					resultsList.ItemTemplate = tpl;
+					resultsList.ItemTemplate = new DataTemplate { VisualTree = rowBorder };
 
 					Grid.SetRow(resultsList, 1);
 					panel.Children.Add(resultsList);
@@ -2795,8 +2788,6 @@ namespace dravira
 			// Nothing happens before the popup has been built.
 			if (list == null) return;
 			list.Items.Clear();
-			// Use default ping count constant
-			int count = livePingDefaultCount;
 			var targets = await BuildLivePingTargetsForCurrentCountryAsync();
 
 			// Update readonly targets display if available
@@ -2821,7 +2812,7 @@ namespace dravira
 					// Cancellation surfaces as OperationCanceledException from RunPingAsync's
 					// delay or token check and ends the loop. Other failures leave that row at '-'
 					// and move on to the next target.
-					var result = await RunPingAsync(host, count, token);
+					var result = await RunPingAsync(host, livePingDefaultCount, token);
 					// Update bound properties for stable updates
 					rowModel.LossPercent = $"{result.LossPercent}%";
 					rowModel.AvgMs = $"{result.AvgMs} ms";
@@ -3353,8 +3344,7 @@ namespace dravira
 		public void DiscordSetConnecting(string serverName)
 		{
 			if (_discordClient == null) return;
-			var presence = BuildPresence(details: "DraviRa", state: $"Connecting: {serverName}");
-			_discordClient.SetPresence(presence);
+			_discordClient.SetPresence(BuildPresence(details: "DraviRa", state: $"Connecting: {serverName}"));
 		}
 
 		/// <summary>
@@ -3363,15 +3353,13 @@ namespace dravira
 		public void DiscordSetConnected(string serverName, int pingMs)
 		{
 			if (_discordClient == null) return;
-			var presence = BuildPresence(details: "DraviRa", state: string.IsNullOrWhiteSpace(_vpnCountryName) ? $"Connected: {serverName}" : $"{_vpnCountryName} • {serverName}");
-			_discordClient.SetPresence(presence);
+			_discordClient.SetPresence(BuildPresence(details: "DraviRa", state: string.IsNullOrWhiteSpace(_vpnCountryName) ? $"Connected: {serverName}" : $"{_vpnCountryName} • {serverName}"));
 		}
 
 		public void DiscordSetDisconnected()
 		{
 			if (_discordClient == null) return;
-			var presence = BuildPresence(details: "DraviRa", state: "Idle");
-			_discordClient.SetPresence(presence);
+			_discordClient.SetPresence(BuildPresence(details: "DraviRa", state: "Idle"));
 		}
 
 		/// <summary>

@@ -91,7 +91,7 @@ namespace dravira.Controls
                 await Task.Delay(_toggleDelay);
                 
                 // A missing brush resource only skips the colour change; the label is still shown.
-                try { if (ConnectingLabel != null) { ConnectingLabel.Text = IsSubscriptionExpired ? "Connecting Discord" : "Connecting VPN"; try { var connBrush = (System.Windows.Media.Brush)FindResource("ConnectingGreen"); ConnectingLabel.Foreground = connBrush; } catch { } ConnectingLabel.Visibility = System.Windows.Visibility.Visible; } } catch { }
+                try { if (ConnectingLabel != null) { ConnectingLabel.Text = IsSubscriptionExpired ? "Connecting Discord" : "Connecting VPN"; try { ConnectingLabel.Foreground = (System.Windows.Media.Brush)FindResource("ConnectingGreen"); } catch { } ConnectingLabel.Visibility = System.Windows.Visibility.Visible; } } catch { }
                 
                 if (string.IsNullOrWhiteSpace(this.UserEmail))
                 {
@@ -147,7 +147,7 @@ namespace dravira.Controls
                 try { DisconnectRequested?.Invoke(); } catch { }
                 try { StopSpeedTimer(); } catch { }
                 
-                if (ConnectingLabel != null) { try { var vpnBrush = (System.Windows.Media.Brush)FindResource("ConnectingVPNBrush"); ConnectingLabel.Foreground = vpnBrush; } catch { } ConnectingLabel.Visibility = System.Windows.Visibility.Collapsed; }
+                if (ConnectingLabel != null) { try { ConnectingLabel.Foreground = (System.Windows.Media.Brush)FindResource("ConnectingVPNBrush"); } catch { } ConnectingLabel.Visibility = System.Windows.Visibility.Collapsed; }
             }
             finally
             {

@@ -164,8 +164,7 @@ namespace dravira.Controls
                 if (!string.IsNullOrWhiteSpace(UpdatePublicKeyPem))
                 {
                     var manifest = $"version={info.Version}\nsha256={info.Sha256}\nfile_size={info.FileSize ?? 0}\ndownload_url={info.DownloadUrl}";
-                    var ok = VerifySignature(UpdatePublicKeyPem, manifest, info.Signature);
-                    if (!ok)
+                    if (!VerifySignature(UpdatePublicKeyPem, manifest, info.Signature))
                     {
                         try { File.Delete(targetPath); } catch { }
                         MessageBox.Show("Signature verification failed.", "Update", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -484,8 +483,7 @@ try {{ Remove-Item -LiteralPath $PSCommandPath -Force -ErrorAction SilentlyConti
                 
                 // دریافت نسخه فعلی از AssemblyVersion
                 var assembly = Assembly.GetExecutingAssembly();
-                var assemblyVersion = assembly?.GetName()?.Version?.ToString() ?? "0.0.0.0";
-                var currentVersion = assemblyVersion;
+                var currentVersion = assembly?.GetName()?.Version?.ToString() ?? "0.0.0.0";
                 System.Console.WriteLine($"Current version: {currentVersion}");
                 System.Console.WriteLine($"Server version: {updateInfo?.Version}");
                 
